@@ -59,8 +59,6 @@ namespace KScan
 
             for (int i = 0; i < ports.Length; i++)
             {
-                portname = "COM" + i;
-
                 try
                 {
                     Port.BaudRate = 115200;
@@ -93,6 +91,7 @@ namespace KScan
                     }
                     break;
                 }
+                CKScan.Close();
             }
             return portname;
         }
