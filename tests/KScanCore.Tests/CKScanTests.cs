@@ -93,13 +93,20 @@ namespace KScan.Tests
         public void OpenFailsWhereNothingAnswers()
         {
             string portName = TempPortName();
-            using (var socat = Process.Start("socat", $"pty,raw,echo=0,link={portName} pty,raw,echo=0,link={portName}.far"))
+            var socat = Process.Start("socat", $"pty,raw,echo=0,link={portName} pty,raw,echo=0,link={portName}.far");
+            try
             {
                 for (int i = 0; i < 50 && !File.Exists(portName); i++)
                     Thread.Sleep(100);
                 Assert.False(CKScan.Open(portName));
+            }
+            finally
+            {
                 CKScan.Close();
                 socat.Kill();
+                socat.WaitForExit();
+                File.Delete(portName);
+                File.Delete(portName + ".far");
             }
         }
 
