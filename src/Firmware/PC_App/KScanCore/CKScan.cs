@@ -105,8 +105,6 @@ namespace KScan
 
             for (int i = 0; i < ports.Length; i++)
             {
-                string portname = "COM" + i;
-
                 try
                 {
                     Port.BaudRate = 115200;
