@@ -36,7 +36,7 @@ namespace KScan
         {
             Port.DataReceived += new SerialDataReceivedEventHandler(KDC_DataReceived);
 
-            for (int i = 0; i < 10500; i++)                         //init buffer				2012/01/04
+            for (int i = 0; i < Barcode.Length; i++)                         //init buffer				2012/01/04
                 CKScan.Barcode[i] = new BarcodeData();
 
         }
