@@ -405,9 +405,7 @@ namespace KScan
         // return int : number of barcode to return
         public static int BurstSync()
         {
-            int NumberOfBarcode = 0;
-
-            NumberOfBarcode = GetTotalSavedBarcode();
+            int NumberOfBarcode = GetTotalSavedBarcode();
             if (NumberOfBarcode <= 0)				// no barcode
                 return 0;
             if (NumberOfBarcode > Barcode.Length)
@@ -431,9 +429,7 @@ namespace KScan
         // index : from 0 to 0x1FF
         public static bool SingleSync(int index)
         {
-            string command = string.Empty;
-
-            command = "p";
+            string command = "p";
             command += Convert.ToString(index, 16);
             command += "#";
 
